@@ -139,6 +139,13 @@ namespace FileDownloader
         public virtual extern void Suspend();
         [DispId(4), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         public virtual extern void Resume();
+        public virtual extern event _IBaseFileDownloaderEvents_OnProgressEventHandler OnProgress;
+        public virtual extern event _IBaseFileDownloaderEvents_OnStopEventHandler OnStop;
+        public virtual extern event _IBaseFileDownloaderEvents_OnFileStartEventHandler OnFileStart;
+        public virtual extern event _IBaseFileDownloaderEvents_OnFileFinishEventHandler OnFileFinish;
+        public virtual extern event _IBaseFileDownloaderEvents_OnFileCurrentSizeEventHandler OnFileCurrentSize;
+        public virtual extern event _IBaseFileDownloaderEvents_OnFileErrorEventHandler OnFileError;
+        public virtual extern event _IBaseFileDownloaderEvents_OnDownloadSpeedEventHandler OnDownloadSpeed;
     }
 
   
@@ -160,6 +167,14 @@ namespace FileDownloader
         void Suspend();
         [DispId(4), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         void Resume();
+    }
+
+    /// <summary>
+    /// Coclass interface: what a caller writes after new; it carries the IID of IFileDownloader.
+    /// </summary>
+    [ComImport, Guid("3FE67320-6EA9-44E2-BDAA-E27892D71902"), CoClass(typeof(CFileDownloaderClass))]
+    public interface CFileDownloader : IFileDownloader, _IBaseFileDownloaderEvents_Event
+    {
     }
 
 
@@ -189,6 +204,22 @@ namespace FileDownloader
         void OnFileError([In] int IndexFile);
         [DispId(70), MethodImpl(MethodImplOptions.InternalCall, MethodCodeType=MethodCodeType.Runtime)]
         void OnDownloadSpeed([In] ulong CurrentSpeed);
+    }
+
+    /// <summary>
+    /// Managed face of _IBaseFileDownloaderEvents: one event for each of its methods, added and
+    /// removed through the event provider.
+    /// </summary>
+    [ComEventInterface(typeof(_IBaseFileDownloaderEvents), typeof(_IBaseFileDownloaderEvents_EventProvider)), TypeLibType(TypeLibTypeFlags.FHidden), ComVisible(false)]
+    public interface _IBaseFileDownloaderEvents_Event
+    {
+        event _IBaseFileDownloaderEvents_OnProgressEventHandler OnProgress;
+        event _IBaseFileDownloaderEvents_OnStopEventHandler OnStop;
+        event _IBaseFileDownloaderEvents_OnFileStartEventHandler OnFileStart;
+        event _IBaseFileDownloaderEvents_OnFileFinishEventHandler OnFileFinish;
+        event _IBaseFileDownloaderEvents_OnFileCurrentSizeEventHandler OnFileCurrentSize;
+        event _IBaseFileDownloaderEvents_OnFileErrorEventHandler OnFileError;
+        event _IBaseFileDownloaderEvents_OnDownloadSpeedEventHandler OnDownloadSpeed;
     }
 
     /// <summary>

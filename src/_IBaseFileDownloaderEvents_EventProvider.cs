@@ -488,6 +488,81 @@ namespace FileDownloader
             this.m_ConnectionPointContainer = (IConnectionPointContainer) container;
         }
 
+        event _IBaseFileDownloaderEvents_OnProgressEventHandler _IBaseFileDownloaderEvents_Event.OnProgress
+        {
+            add { this.add_OnProgress(value); }
+            remove { this.remove_OnProgress(value); }
+        }
+
+        event _IBaseFileDownloaderEvents_OnStopEventHandler _IBaseFileDownloaderEvents_Event.OnStop
+        {
+            add { this.add_OnStop(value); }
+            remove { this.remove_OnStop(value); }
+        }
+
+        event _IBaseFileDownloaderEvents_OnFileStartEventHandler _IBaseFileDownloaderEvents_Event.OnFileStart
+        {
+            add { this.add_OnFileStart(value); }
+            remove { this.remove_OnFileStart(value); }
+        }
+
+        event _IBaseFileDownloaderEvents_OnFileFinishEventHandler _IBaseFileDownloaderEvents_Event.OnFileFinish
+        {
+            add { this.add_OnFileFinish(value); }
+            remove { this.remove_OnFileFinish(value); }
+        }
+
+        event _IBaseFileDownloaderEvents_OnFileCurrentSizeEventHandler _IBaseFileDownloaderEvents_Event.OnFileCurrentSize
+        {
+            add { this.add_OnFileCurrentSize(value); }
+            remove { this.remove_OnFileCurrentSize(value); }
+        }
+
+        event _IBaseFileDownloaderEvents_OnFileErrorEventHandler _IBaseFileDownloaderEvents_Event.OnFileError
+        {
+            add { this.add_OnFileError(value); }
+            remove { this.remove_OnFileError(value); }
+        }
+
+        event _IBaseFileDownloaderEvents_OnDownloadSpeedEventHandler _IBaseFileDownloaderEvents_Event.OnDownloadSpeed
+        {
+            add { this.add_OnDownloadSpeed(value); }
+            remove { this.remove_OnDownloadSpeed(value); }
+        }
+
+        /// <summary>
+        /// Unadvises every helper and releases the connection point, so the component holds no
+        /// sink of this provider afterwards. Dispose runs it at once.
+        /// </summary>
+        ~_IBaseFileDownloaderEvents_EventProvider()
+        {
+            Monitor.Enter(this);
+            try
+            {
+                if (this.m_ConnectionPoint != null)
+                {
+                    int count = this.m_aEventSinkHelpers.Count;
+                    for (int i = 0; i < count; i++)
+                    {
+                        _IBaseFileDownloaderEvents_SinkHelper helper = (_IBaseFileDownloaderEvents_SinkHelper) this.m_aEventSinkHelpers[i];
+                        this.m_ConnectionPoint.Unadvise(helper.m_dwCookie);
+                    }
+                    Marshal.ReleaseComObject(this.m_ConnectionPoint);
+                    this.m_ConnectionPoint = null;
+                    this.m_aEventSinkHelpers = null;
+                }
+            }
+            catch (Exception)
+            {
+                // A finalizer must not throw; a component that is already gone leaves nothing to
+                // release.
+            }
+            finally
+            {
+                Monitor.Exit(this);
+            }
+        }
+
         public void Dispose()
         {
             // Calls whatever Finalize override this type has, through reflection, so its cleanup
