@@ -24,11 +24,11 @@ namespace FileDownloader
         /// has been made and is what identifies this sink when unsubscribing.
         /// </summary>
         public int m_dwCookie = 0;
-        public void OnProgress(int a, int b)
+        public void OnProgress(int IndexFile, int Percent)
         {
             if (m_OnProgressDelegate != null)
             {
-                m_OnProgressDelegate(a, b);
+                m_OnProgressDelegate(IndexFile, Percent);
                 return;
             }
         }
@@ -36,29 +36,29 @@ namespace FileDownloader
         /// <summary>
         /// The XML result arrives as a BSTR already marshalled to a managed string.
         /// </summary>
-        public void OnStop(string a)
+        public void OnStop(string XmlResult)
         {
             if (m_OnStopDelegate != null)
             {
-                m_OnStopDelegate(a);
+                m_OnStopDelegate(XmlResult);
                 return;
             }
         }
 
-        public void OnFileStart(int a)
+        public void OnFileStart(int IndexFile)
         {
             if (m_OnFileStartDelegate != null)
             {
-                m_OnFileStartDelegate(a);
+                m_OnFileStartDelegate(IndexFile);
                 return;
             }
         }
 
-        public void OnFileFinish(int a)
+        public void OnFileFinish(int IndexFile)
         {
             if (m_OnFileFinishDelegate != null)
             {
-                m_OnFileFinishDelegate(a);
+                m_OnFileFinishDelegate(IndexFile);
                 return;
             }
         }
@@ -67,20 +67,20 @@ namespace FileDownloader
         /// CurrentSize is unsigned 64-bit, so sizes above 4 GB arrive intact; a handler must keep
         /// ulong rather than narrowing to int.
         /// </summary>
-        public void OnFileCurrentSize(int a, ulong b)
+        public void OnFileCurrentSize(int IndexFile, ulong CurrentSize)
         {
             if (m_OnFileCurrentSizeDelegate != null)
             {
-                m_OnFileCurrentSizeDelegate(a, b);
+                m_OnFileCurrentSizeDelegate(IndexFile, CurrentSize);
                 return;
             }
         }
 
-        public void OnFileError(int a)
+        public void OnFileError(int IndexFile)
         {
             if (m_OnFileErrorDelegate != null)
             {
-                m_OnFileErrorDelegate(a);
+                m_OnFileErrorDelegate(IndexFile);
                 return;
             }
         }
@@ -89,11 +89,11 @@ namespace FileDownloader
         /// Speed is unsigned 64-bit like file sizes; keep the handler parameter ulong so large
         /// values are not truncated.
         /// </summary>
-        public void OnDownloadSpeed(ulong a)
+        public void OnDownloadSpeed(ulong CurrentSpeed)
         {
             if (m_OnDownloadSpeedDelegate != null)
             {
-                m_OnDownloadSpeedDelegate(a);
+                m_OnDownloadSpeedDelegate(CurrentSpeed);
                 return;
             }
         }
