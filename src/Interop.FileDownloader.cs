@@ -29,7 +29,6 @@ namespace FileDownloader
             if (m_OnProgressDelegate != null)
             {
                 m_OnProgressDelegate(IndexFile, Percent);
-                return;
             }
         }
 
@@ -41,7 +40,6 @@ namespace FileDownloader
             if (m_OnStopDelegate != null)
             {
                 m_OnStopDelegate(XmlResult);
-                return;
             }
         }
 
@@ -50,7 +48,6 @@ namespace FileDownloader
             if (m_OnFileStartDelegate != null)
             {
                 m_OnFileStartDelegate(IndexFile);
-                return;
             }
         }
 
@@ -59,7 +56,6 @@ namespace FileDownloader
             if (m_OnFileFinishDelegate != null)
             {
                 m_OnFileFinishDelegate(IndexFile);
-                return;
             }
         }
 
@@ -72,7 +68,6 @@ namespace FileDownloader
             if (m_OnFileCurrentSizeDelegate != null)
             {
                 m_OnFileCurrentSizeDelegate(IndexFile, CurrentSize);
-                return;
             }
         }
 
@@ -81,7 +76,6 @@ namespace FileDownloader
             if (m_OnFileErrorDelegate != null)
             {
                 m_OnFileErrorDelegate(IndexFile);
-                return;
             }
         }
 
@@ -94,7 +88,6 @@ namespace FileDownloader
             if (m_OnDownloadSpeedDelegate != null)
             {
                 m_OnDownloadSpeedDelegate(CurrentSpeed);
-                return;
             }
         }
 
