@@ -98,14 +98,6 @@ namespace FileDownloader
         /// </summary>
         internal _IBaseFileDownloaderEvents_SinkHelper()
         {
-            this.m_dwCookie = 0;
-            this.m_OnProgressDelegate = null;
-            this.m_OnStopDelegate = null;
-            this.m_OnFileStartDelegate = null;
-            this.m_OnFileFinishDelegate = null;
-            this.m_OnFileCurrentSizeDelegate = null;
-            this.m_OnFileErrorDelegate = null;
-            this.m_OnDownloadSpeedDelegate = null;
         }
     }
 
