@@ -33,7 +33,7 @@ namespace FileDownloader
             IConnectionPoint ppCP = null;
             // Interface id of the event interface the component fires through; FindConnectionPoint
             // takes it by reference.
-            Guid iid = new Guid(new byte[] { 0xbc, 0xb6, 0x91, 0xfb, 0xd9, 0x10, 0x68, 0x43, 0x95, 0x6d, 0x91, 0xc, 0x73, 0xec, 0x7a, 0x68 });
+            Guid iid = typeof(_IBaseFileDownloaderEvents).GUID;
             // If the container has no connection point for this id, the interop call throws and
             // the add fails before any helper is made.
             this.m_ConnectionPointContainer.FindConnectionPoint(ref iid, out ppCP);
