@@ -30,14 +30,12 @@ namespace FileDownloader
         /// </summary>
         private void Init()
         {
-            IConnectionPoint ppCP = null;
             // Interface id of the event interface the component fires through; FindConnectionPoint
             // takes it by reference.
             Guid iid = typeof(_IBaseFileDownloaderEvents).GUID;
             // If the container has no connection point for this id, the interop call throws and
             // the add fails before any helper is made.
-            this.m_ConnectionPointContainer.FindConnectionPoint(ref iid, out ppCP);
-            this.m_ConnectionPoint = (IConnectionPoint) ppCP;
+            this.m_ConnectionPointContainer.FindConnectionPoint(ref iid, out this.m_ConnectionPoint);
             this.m_aEventSinkHelpers = new ArrayList();
         }
 
