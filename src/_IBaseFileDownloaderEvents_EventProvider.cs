@@ -7,7 +7,7 @@ namespace FileDownloader
     using System.Runtime.InteropServices.ComTypes;
     using System.Threading;
 
-    internal sealed partial class _IBaseFileDownloaderEvents_EventProvider : _IBaseFileDownloaderEvents_Event, IDisposable
+    internal sealed class _IBaseFileDownloaderEvents_EventProvider : _IBaseFileDownloaderEvents_Event, IDisposable
     {
         /// <summary>
         /// Set only by the constructor; every connection point lookup goes through this container.
